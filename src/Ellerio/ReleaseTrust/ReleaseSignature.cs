@@ -33,6 +33,8 @@ namespace Ellerio.ReleaseTrust
         sealed partial class FeedHttpException:IOException
         {
             private int status;
+            public FeedHttpException(int status):base("The update server answered HTTP "+status+".")
+            {this.status=status;}
             /// <summary>
             /// 408, 429 and 5xx are retried; other statuses, such as 404, fail straight away
             /// without trying the mirror.
