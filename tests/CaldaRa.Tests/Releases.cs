@@ -20,7 +20,8 @@ namespace CaldaRa.Tests
         public static readonly string Root=RootOf();
         static string RootOf([CallerFilePath]string file="")
         {return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file),"..",".."));}
-        public static PgpKeyPair[] Keys()
+        public static readonly PgpKeyPair[] Keys=ReadKeys();
+        static PgpKeyPair[] ReadKeys()
         {
             using(var stream=File.OpenRead(Path.Combine(Root,"stubs","release-keys.secret.gpg")))
                 return new PgpSecretKeyRingBundle(stream).GetKeyRings().Select(ring=>ring.GetSecretKey())
@@ -33,7 +34,7 @@ namespace CaldaRa.Tests
         public static byte[] Sign(string manifest,PgpKeyPair key=null,int type=PgpSignature.BinaryDocument,
             HashAlgorithmTag hash=HashAlgorithmTag.Sha256,int count=1,string sent=null)
         {
-            key=key??Keys()[0];
+            key=key??Keys[0];
             var data=Encoding.UTF8.GetBytes(manifest);
             var signatures=new MemoryStream();
             for(var i=0;i<count;i++)

@@ -16,7 +16,7 @@ namespace CaldaRa.Tests
         [Fact]
         public void AcceptsEachBundledKey()
         {
-            foreach(var key in Releases.Keys())
+            foreach(var key in Releases.Keys)
             {
                 var manifest=ReleaseSignature.Verify(Releases.Sign(Releases.Manifest,key));
                 Assert.Equal("2.4.1",manifest.Version);
