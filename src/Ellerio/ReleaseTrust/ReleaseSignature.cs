@@ -218,12 +218,12 @@ namespace Ellerio.ReleaseTrust
                         throw new InvalidDataException("Invalid stable release.");
                 if(manifest.MinimumVersion!=null)
                 {
-                    Version offered;Version supplied;
+                    Version minimum;Version offered;
                     // The minimum version must have exactly three parts and must not exceed the
                     // offered version.
-                    if(!Version.TryParse(manifest.MinimumVersion,out offered)||
-                        offered.Build<0||offered.Revision>=0||
-                        !Version.TryParse(manifest.Version,out supplied)||offered>supplied)
+                    if(!Version.TryParse(manifest.MinimumVersion,out minimum)||
+                        minimum.Build<0||minimum.Revision>=0||
+                        !Version.TryParse(manifest.Version,out offered)||minimum>offered)
                         throw new InvalidDataException("Invalid minimum supported version.");
                 }
                 var manifestNotice=manifest.Notice;
