@@ -73,7 +73,6 @@ namespace CaldaRa
             // The button stays disabled for the whole run so a second click cannot start an
             // overlapping run.
             Action.IsEnabled=false;loggedException=null;
-            var log=LogPath;
             try
             {
                 if(package==null)
@@ -95,11 +94,10 @@ namespace CaldaRa
                         });
                     // Guards the case where the fetch returned without the validator ever setting
                     // a result.
-                    var release=verified??
+                    package=verified??
                         throw new InvalidDataException("Release verification did not complete.");
-                    package=release;
                     Status.Text=string.Format("Version {0}   ·   Windows x64   ·   {1:F0} MB",
-                        release.Version,release.Bytes/1024.0/1024.0);
+                        package.Version,package.Bytes/1024.0/1024.0);
                     Action.Content="Install Ellerio Tweaker";
                 }
                 else
@@ -121,7 +119,7 @@ namespace CaldaRa
                 for(Exception item=error;item!=null;item=item.InnerException)
                     failures.Add(item.Message);
                 Status.Text="Setup could not finish.\n"+string.Join("\n",failures.ToArray())+
-                    "\n\nLog: "+log;
+                    "\n\nLog: "+LogPath;
                 Action.Content="Check again";Progress.Value=0;
             }
             finally{Action.IsEnabled=true;}
@@ -136,9 +134,8 @@ namespace CaldaRa
             currentUrl=url;
             try
             {
-                var log=LogPath;
-                Directory.CreateDirectory(Path.GetDirectoryName(log));
-                File.AppendAllText(log,string.Format("{0:O} | {1} | {2}\r\n{3}\r\n\r\n",
+                Directory.CreateDirectory(Path.GetDirectoryName(LogPath));
+                File.AppendAllText(LogPath,string.Format("{0:O} | {1} | {2}\r\n{3}\r\n\r\n",
                     DateTimeOffset.Now,Environment.OSVersion,url,error));
                 loggedException=error;
             }
@@ -156,9 +153,9 @@ namespace CaldaRa
                 Status.Text="Downloading Ellerio Tweaker…";
                 var releaseName="Ellerio-"+release.Version+"-Setup.exe";
                 currentUrl=ReleaseSignature.Feed+releaseName;
-                var progress=new Progress<int>(value=>Progress.Value=value);
+                IProgress<int> progress=new Progress<int>(value=>Progress.Value=value);
                 await ReleaseSignature.DownloadAsync(releaseName,path,release.Bytes,release.Sha256,
-                    value=>((IProgress<int>)progress).Report(value),token,LogFailure);
+                    progress.Report,token,LogFailure);
                 Status.Text="Verifying the installer…";
                 // Reopened with FileShare.Read and held open until the installer exits, so no
                 // other process can rewrite the file between hashing and launch.

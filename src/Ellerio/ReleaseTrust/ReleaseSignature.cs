@@ -180,8 +180,8 @@ namespace Ellerio.ReleaseTrust
             if(raw.Length>32*1024)throw new InvalidDataException("Release information is too large.");
             var envelope=Parse<Envelope>(raw);
             var manifest=Convert.FromBase64String(envelope.Manifest);
-            var listObject=new PgpObjectFactory(Convert.FromBase64String(envelope.Signature)).NextPgpObject();
-            var signatures=listObject as PgpSignatureList;
+            var signatures=new PgpObjectFactory(Convert.FromBase64String(envelope.Signature)).NextPgpObject()
+                as PgpSignatureList;
             // Exactly one signature is required; a list with several signers would otherwise be
             // ambiguous.
             if(signatures==null||signatures.Count!=1) throw new InvalidDataException("Missing release signature.");
