@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Windows;
 using Ellerio.ReleaseTrust;
-using Org.BouncyCastle.Bcpg.OpenPgp;
 namespace CaldaRa
 {
     internal static class Program
@@ -63,7 +61,7 @@ namespace CaldaRa
             // token.
             Loaded+=async(_,__)=>await RunAsync();Closed+=(_,__)=>closing.Cancel();
         }
-        async void Act(object sender,RoutedEventArgs value){await RunAsync();}
+        async void Act(object sender,RoutedEventArgs e){await RunAsync();}
         /// <summary>
         /// Runs in two phases: with no verified package it fetches and checks the manifest,
         /// otherwise it installs the one already verified.

@@ -30,7 +30,7 @@ namespace Ellerio.ReleaseTrust
         {
             public string Manifest{get;set;}=""; public string Signature{get;set;}="";
         }
-        sealed partial class FeedHttpException:IOException
+        sealed class FeedHttpException:IOException
         {
             private int status;
             public FeedHttpException(int status):base("The update server answered HTTP "+status+".")
